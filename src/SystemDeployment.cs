@@ -50,15 +50,15 @@ namespace TrackIt.Deployment
         /// <param name="administratorLicenseType">Type of the administrator license.</param>
         public void InstallServer(DeploymentValues deploymentValues, DatabaseCredentials administratorDatabaseCredentials, string administratorUserName, string administratorPassword, string administratorLicenseType)
         {
-            // The database is created and the administrator user added before the Server component
-            // is installed. A failure in the external commands is only logged, so installation
-            // carries on to the component either way.
-            InstallDatabase(deploymentValues, administratorDatabaseCredentials, administratorUserName, administratorPassword, administratorLicenseType);
-
             using (DeploymentCatalog deploymentCatalog = ExtractDeploymentCatalog(deploymentValues.DeploymentCatalogPackageFile))
             {
                 InstallComponent(deploymentValues, DeployableComponent.Server, deploymentCatalog);
             }
+
+            // The database is created and the administrator user added after the Server component
+            // is installed, because the upgrade command reads its scripts from the Database folder
+            // under SystemRoot. A failure in the external commands is only logged.
+            InstallDatabase(deploymentValues, administratorDatabaseCredentials, administratorUserName, administratorPassword, administratorLicenseType);
         }
 
         /// <summary>

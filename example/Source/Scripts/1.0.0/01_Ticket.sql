@@ -1,0 +1,1 @@
+CREATE TABLE Ticket (TicketId serial primary key, Title varchar(200) not null);

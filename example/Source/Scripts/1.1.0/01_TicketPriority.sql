@@ -1,0 +1,1 @@
+ALTER TABLE Ticket ADD COLUMN Priority int not null default 0;

@@ -1,0 +1,1 @@
+CREATE INDEX IX_Ticket_Title ON Ticket (Title);

@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Installs and starts PostgreSQL where needed, then builds and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+if [ -z "$(ls /usr/lib/postgresql/*/bin/postgres 2>/dev/null)" ] || ! command -v pg_restore >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
+fi
+
+version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
+[ -d "/etc/postgresql/$version/main" ] || pg_createcluster "$version" main
+pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'"
+
+dotnet test tests/TrackIt.Deployment.Tests
