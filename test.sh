@@ -13,4 +13,5 @@ version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
 runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'"
 
+dotnet build example
 dotnet test tests/TrackIt.Deployment.Tests

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 
-using Npgsql;
-
 using TrackIt.Deployment.Common;
 using TrackIt.Deployment.Database.Execution;
 using TrackIt.Utility.Common;
@@ -114,24 +112,11 @@ namespace TrackIt.Deployment.Tests
 
         public void Dispose()
         {
-            NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder();
-            builder.Host = ServerName;
-            builder.Database = "postgres";
-            builder.Username = Administrator.UserName;
-            builder.Password = Administrator.Password;
-            builder.Pooling = false;
+            DatabaseAdministrator server = new DatabaseAdministratorFactory().GetDatabaseAdministrator(Target("postgres"));
 
-            using (NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString))
+            foreach (string statement in new string[] { "DROP DATABASE IF EXISTS {0} WITH (FORCE)", "DROP DATABASE IF EXISTS {0}copy WITH (FORCE)", "DROP ROLE IF EXISTS \"SchemaOwner{0}\"" })
             {
-                connection.Open();
-
-                foreach (string statement in new string[] { "DROP DATABASE IF EXISTS {0} WITH (FORCE)", "DROP DATABASE IF EXISTS {0}copy WITH (FORCE)", "DROP ROLE IF EXISTS \"SchemaOwner{0}\"" })
-                {
-                    using (NpgsqlCommand command = new NpgsqlCommand(string.Format(statement, Name), connection))
-                    {
-                        command.ExecuteNonQuery();
-                    }
-                }
+                server.ExecuteScript(string.Format(statement, Name));
             }
 
             Root.Dispose();
