@@ -27,11 +27,11 @@ namespace TrackIt.Deployment.Database.Execution
             {
                 bool roleExists = ExecuteScalar(connection, "SELECT 1 FROM pg_roles WHERE rolname = $1", schemaOwnerUserName) != null;
                 string roleFormat = roleExists ? "SELECT format('ALTER ROLE %I LOGIN PASSWORD %L', $1, $2)" : "SELECT format('CREATE ROLE %I LOGIN PASSWORD %L', $1, $2)";
-                ExecuteScalar(connection, (string)ExecuteScalar(connection, roleFormat, schemaOwnerUserName, schemaOwnerPassword));
+                ExecuteFormatted(connection, roleFormat, schemaOwnerUserName, schemaOwnerPassword);
 
                 if (ExecuteScalar(connection, "SELECT 1 FROM pg_database WHERE datname = $1", DatabaseName) == null)
                 {
-                    ExecuteScalar(connection, (string)ExecuteScalar(connection, "SELECT format('CREATE DATABASE %I OWNER %I', $1, $2)", DatabaseName, schemaOwnerUserName));
+                    ExecuteFormatted(connection, "SELECT format('CREATE DATABASE %I OWNER %I', $1, $2)", DatabaseName, schemaOwnerUserName);
                 }
             }
         }
@@ -43,7 +43,7 @@ namespace TrackIt.Deployment.Database.Execution
         {
             using (NpgsqlConnection connection = OpenConnection("postgres"))
             {
-                ExecuteScalar(connection, (string)ExecuteScalar(connection, "SELECT format('DROP DATABASE %I WITH (FORCE)', $1)", DatabaseName));
+                ExecuteFormatted(connection, "SELECT format('DROP DATABASE %I WITH (FORCE)', $1)", DatabaseName);
             }
         }
 
@@ -96,7 +96,7 @@ namespace TrackIt.Deployment.Database.Execution
         {
             using (NpgsqlConnection connection = OpenConnection(DatabaseName))
             {
-                ExecuteScalar(connection, (string)ExecuteScalar(connection, "SELECT format('REINDEX DATABASE %I', $1)", DatabaseName));
+                ExecuteFormatted(connection, "SELECT format('REINDEX DATABASE %I', $1)", DatabaseName);
                 ExecuteScalar(connection, "ANALYZE");
             }
         }
@@ -123,6 +123,14 @@ namespace TrackIt.Deployment.Database.Execution
             connection.Open();
 
             return connection;
+        }
+
+        /// <summary>
+        /// Runs the statement that a format query builds, so that the server quotes its names and literals.
+        /// </summary>
+        private static void ExecuteFormatted(NpgsqlConnection connection, string formatQuery, params object[] parameterValues)
+        {
+            ExecuteScalar(connection, (string)ExecuteScalar(connection, formatQuery, parameterValues));
         }
 
         private static object ExecuteScalar(NpgsqlConnection connection, string commandText, params object[] parameterValues)
