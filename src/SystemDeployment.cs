@@ -57,7 +57,7 @@ namespace TrackIt.Deployment
 
             // The database is created and the administrator user added after the Server component
             // is installed, because the upgrade command reads its scripts from the Database folder
-            // under SystemRoot. A failure in the external commands is only logged.
+            // under SystemRoot. A failed upgrade throws; a failed administrator user is only logged.
             InstallDatabase(deploymentValues, administratorDatabaseCredentials, administratorUserName, administratorPassword, administratorLicenseType);
         }
 
@@ -341,7 +341,12 @@ namespace TrackIt.Deployment
             cmdLineArgs.CopyTo(args, 0);
 
             Installer installer = new Installer();
-            installer.RunCommand(args);
+            int runResult = installer.RunCommand(args);
+
+            if (runResult != 0)
+            {
+                throw new DeploymentException(DeploymentErrorCode.DatabaseCommandFailed, "PackageSqlScripts");
+            }
         }
 
         /// <summary>
@@ -670,13 +675,14 @@ namespace TrackIt.Deployment
             cmdLineArgs.CopyTo(args, 0);
 
             Installer installer = new Installer();
-            // As with the administrator user, failure is logged and not thrown, so callers such as
-            // UpdateServer and the restore path finish as if the upgrade had succeeded.
+            // Unlike the administrator user, a failed upgrade is thrown, so that install, update
+            // and restore stop rather than finish with a database that was not upgraded.
             int runResult = installer.RunCommand(args);
 
             if (runResult != 0)
             {
                 Log.Error(DeploymentConstants.UserMessageLoggingCategory, "A problem occured while updating the database.");
+                throw new DeploymentException(DeploymentErrorCode.DatabaseCommandFailed, "UpgradeDatabase");
             }
         }
 

@@ -8,6 +8,7 @@ using Npgsql;
 
 using TrackIt.Deployment.Common;
 using TrackIt.Deployment.Database.Execution;
+using TrackIt.Framework.ErrorHandling;
 using TrackIt.Utility.Common;
 using Xunit;
 
@@ -32,6 +33,7 @@ namespace TrackIt.Deployment.Tests
             DirectoryInfo version110 = new DirectoryInfo(Path.Combine(scripts.FullName, "1.1.0"));
             Assert.Equal(Read(version110, "01_TicketPriority.sql") + Environment.NewLine + Read(version110, "02_TicketTitleIndex.sql"), Read(library, "1.1.0.sql"));
             Assert.Equal("1.1.0", Read(library, "ProductVersion.txt"));
+            Assert.Throws<DeploymentException>(() => Deployment.PackageSqlScripts(Folder("Missing"), library, new DirectoryInfo(Path.Combine(Source.FullName, "VersionInfo")), "1.1.0"));
         }
 
         [Fact]
@@ -56,6 +58,14 @@ namespace TrackIt.Deployment.Tests
             Assert.Equal("1.1.0", values.GetComponentVersionNumber(DeployableComponent.Server));
             Assert.Equal("1.1.0", Query(values, ProductVersionQuery));
             Assert.Equal("0", Query(values, "SELECT count(*)::text FROM Technician"));
+        }
+
+        [Fact]
+        public void InstallServer_WhenTheUpgradeFails_Throws()
+        {
+            DeploymentValues values = CreateValues("1.1.0");
+
+            Assert.Throws<DeploymentException>(() => Deployment.InstallServer(values, new DatabaseCredentials(Administrator.UserName, "wrong"), "admin", "secret", "Named"));
         }
 
         [Fact]
