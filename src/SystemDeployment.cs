@@ -463,8 +463,8 @@ namespace TrackIt.Deployment
         /// Updates the system.
         /// </summary>
         /// <param name="deploymentValues">The deployment values.</param>
-        /// <param name="administratorDatabaseCredentials">The administrator database connection info.</param>
-        private void UpdateSystem(DeploymentValues deploymentValues, DatabaseConnectionInfo administratorDatabaseCredentials)
+        /// <param name="administratorDatabaseConnectionInfo">The administrator database connection info.</param>
+        private void UpdateSystem(DeploymentValues deploymentValues, DatabaseConnectionInfo administratorDatabaseConnectionInfo)
         {
             using (DeploymentCatalog deploymentCatalog = ExtractDeploymentCatalog(deploymentValues.DeploymentCatalogPackageFile))
             {
@@ -476,7 +476,7 @@ namespace TrackIt.Deployment
 
             // The update uses only the credentials part of the connection info. The server and
             // database name come from deploymentValues, not from the connection info.
-            UpdateDatabase(deploymentValues, administratorDatabaseCredentials.DatabaseCredentials);
+            UpdateDatabase(deploymentValues, administratorDatabaseConnectionInfo.DatabaseCredentials);
         }
 
         /// <summary>
