@@ -10,7 +10,12 @@ fi
 
 version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 [ -d "/etc/postgresql/$version/main" ] || pg_createcluster "$version" main
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+if ! pg_isready -q; then
+    # A server killed without a shutdown leaves its pid file, and after a restart another process may hold that pid.
+    pid_file="/var/lib/postgresql/$version/main/postmaster.pid"
+    [ ! -f "$pid_file" ] || [ "$(ps -o comm= -p "$(head -n 1 "$pid_file")")" = postgres ] || rm "$pid_file"
+    pg_ctlcluster "$version" main start
+fi
 runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'"
 
 dotnet build example
